@@ -8,7 +8,7 @@ public static class StandIn
     private static readonly Lazy<Boolean> started = new Lazy<Boolean>(() =>
     {
         File.Delete("stand.sqlite");
-        MSSqlServer.Server.Start(14331, "stand.sqlite", Directory.GetFiles("sql", "*.sql").OrderBy(f => f));
+        MSSqlServer.Server.Start(14330, "stand.sqlite", Directory.GetFiles("sql", "*.sql").OrderBy(f => f));
         return true;
     });
 

@@ -15,7 +15,7 @@ namespace ZalveRel.DB
 
         private T Run<T>(SqlCommand cmd, Func<T> fRun)
         {
-            LogEO objLog = new LogEO(cmd.CommandText, (short)cmd.CommandType);
+            LogEO objLog = new LogEO(cmd.CommandText, 0);
             objLog.sDatabase = sConnectionStrings;
             try
             {
