@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
@@ -11,7 +10,7 @@ using ZalveRel.FUNC;
 
 public class PermissionTests
 {
-    private static readonly String sSite = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_ZalveRelDB/example/site/");
+    private static readonly String sSite = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/../../../../001_ZalveRelDB/example/site/";
 
     private static Int64 LoggedExceptions()
     {
@@ -26,31 +25,26 @@ public class PermissionTests
     public void The_example_page_checks_permissions_by_the_secret_it_made()
     {
         StandIn.Start();
-        ShareDAO.FuncDAO funcs = new ShareDAO.FuncDAO(false);
-        funcs.Insert_Update_Delete(new FuncEO { sName = "Kho", sPath = "/Kho", iAppID = 9, iRole = 1, bStatus = true }, (short)_Enum.ACTION_TYPE.INSERT);
-        Int32 iFunc = funcs.SelectBy_iAppID_iParentID(9, 0).Single().PK_iFunctionID;
-        ShareDAO.UserDAO users = new ShareDAO.UserDAO(false);
+        new ShareDAO.FuncDAO(false).Insert_Update_Delete(new FuncEO { sName = "Kho", sPath = "/Kho", iAppID = 9, bStatus = true }, 1);
+        Int32 iFunc = new ShareDAO.FuncDAO(false).SelectBy_iAppID_iParentID(9, 0).Single().PK_iFunctionID;
         Int32[] ids = new[] { "giang", "hoa", "tester" }.Select(s =>
         {
             AccountEO account = new AccountEO { sUsername = s, sPassword = "pw", sPermission = s == "hoa" ? "0" : "5," + iFunc, iPermission = 1, tDateOfBirth = DateTime.Today };
-            users.Insert_Update_Delete(account, (short)_Enum.ACTION_TYPE.INSERT);
+            new ShareDAO.UserDAO(false).Insert_Update_Delete(account, 1);
             return account.PK_iAccountID;
         }).ToArray();
         Int64 iLogged = LoggedExceptions();
 
         String sFunc = "&perm=1&func=" + iFunc + "&url=";
-        ProcessStartInfo psi = new ProcessStartInfo("mono", sSite + "bin/Example.exe " + String.Join(" ", new[] { "user=giang&pass=pw" + sFunc + "/Kho", "user=giang&pass=pw" + sFunc + "http://shop.vn/Kho",
-            "user=hoa&pass=pw" + sFunc + "/Kho", "user=giang&pass=pw" + sFunc + "/Other", "secret=bad" + sFunc + "/Kho", "secret=" + sFunc + "/Kho", "user=tester&pass=pw" + sFunc + "/Kho" }.Select(q => "\"" + q + "\"")))
-            { RedirectStandardOutput = true, UseShellExecute = false };
-        String[] lines;
-        using (Process p = Process.Start(psi))
-            lines = p.StandardOutput.ReadToEnd().Split('\n');
+        String[] queries = { "user=giang&pass=pw" + sFunc + "/Kho", "user=giang&pass=pw" + sFunc + "http://shop.vn/Kho", "user=hoa&pass=pw" + sFunc + "/Kho",
+            "user=giang&pass=pw" + sFunc + "/Other", "secret=bad" + sFunc + "/Kho", "secret=" + sFunc + "/Kho", "user=tester&pass=pw" + sFunc + "/Kho" };
+        Process p = Process.Start(new ProcessStartInfo("mono", sSite + "bin/Example.exe \"" + String.Join("\" \"", queries) + "\"") { RedirectStandardOutput = true, UseShellExecute = false });
+        String[] lines = p.StandardOutput.ReadToEnd().Split('\n');
 
-        Assert.Equal(new[] { "Account: " + ids[0] + " (giang)", "Permission: True", "isTest: ", "Account: " + ids[0] + " (giang)", "Permission: True", "isTest: ",
-            "Account: " + ids[1] + " (hoa)", "Permission: False", "isTest: ", "Account: " + ids[0] + " (giang)", "Permission: False", "isTest: ",
-            "Permission: False", "isTest: ", "Permission: False", "isTest: ", "Account: " + ids[2] + " (tester)", "Permission: True" },
+        String sGiang = "Account: " + ids[0] + " (giang)";
+        Assert.Equal(new[] { sGiang, "Permission: True", "isTest: ", sGiang, "Permission: True", "isTest: ", "Account: " + ids[1] + " (hoa)", "Permission: False", "isTest: ",
+            sGiang, "Permission: False", "isTest: ", "Permission: False", "isTest: ", "Permission: False", "isTest: ", "Account: " + ids[2] + " (tester)", "Permission: True" },
             lines.Where((s, i) => i != 12 && i != 15 && i < 20)); // a bad secret's blank ticket, and the isTest token
-
         Assert.True(lines[20].Length > "isTest: ".Length);
         Assert.Equal(iLogged + 2, LoggedExceptions());
     }
@@ -58,11 +52,10 @@ public class PermissionTests
     [Fact]
     public void A_secret_is_bound_to_the_client_address()
     {
-        String sSecret = Security.Login.Encrypt("ticket", Security.Base64Encode("127.0.0.1"));
+        String sSecret = Security.Login.Encrypt("ticket", Security.Base64Encode("127.0.0.1")), sOther = null;
         Assert.Equal("ticket", Security.Login.Decrypt(sSecret, Security.Base64Encode("127.0.0.1")));
-        String sOther;
         try { sOther = Security.Login.Decrypt(sSecret, Security.Base64Encode("10.0.0.9")); }
-        catch (CryptographicException) { sOther = null; }
+        catch (CryptographicException) { }
         Assert.NotEqual("ticket", sOther);
     }
 }
