@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
@@ -14,6 +15,7 @@ public class PermissionTests
 
     private static Int64 LoggedExceptions()
     {
+        Directory.CreateDirectory(sSite + "App_Data");
         using (SqliteConnection conn = new SqliteConnection("Data Source=" + sSite + "App_Data/log.sqlite"))
         {
             conn.Open();
