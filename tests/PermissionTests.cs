@@ -19,7 +19,8 @@ public class PermissionTests
         using (SqliteConnection conn = new SqliteConnection("Data Source=" + sSite + "App_Data/log.sqlite"))
         {
             conn.Open();
-            return (Int64)new SqliteCommand("CREATE TABLE IF NOT EXISTS tblLog (iType INTEGER); SELECT COUNT(*) FROM tblLog WHERE iType = 4", conn).ExecuteScalar();
+            try { return (Int64)new SqliteCommand("SELECT COUNT(*) FROM tblLog WHERE iType = 4", conn).ExecuteScalar(); }
+            catch (SqliteException) { return 0; } // no log yet
         }
     }
 
