@@ -71,6 +71,7 @@ namespace RenmeTix
                     localReport.DataSources.Clear();
                     localReport.DataSources.Add(new ReportDataSource("dsDoanhSo", dataTable2));
                     byte[] bytes = localReport.Render("PDF");
+                    localReport.Dispose();
                     // The file is named after PK_iRID, so a rerun overwrites that record's PDF.
                     // The PDF folder must already exist.
                     using (FileStream fileStream = File.Create(string.Concat(new object[]

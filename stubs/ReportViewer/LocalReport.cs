@@ -1,6 +1,6 @@
 // Stand-in for ReportViewer's LocalReport, which no registry here serves: no layout engine. Render
 // reads the RDLC at ReportPath and writes each textbox's value (its literal text, or the named
-// field of its data source's first row) as one line of a one-page PDF.
+// field of its data source's first row) as one line of a one-page PDF. It holds nothing to dispose.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -23,7 +23,7 @@ namespace Microsoft.Reporting.WinForms
         public DataTable Value { get; set; }
     }
 
-    public class LocalReport
+    public class LocalReport : IDisposable
     {
         public String ReportPath { get; set; }
         public List<ReportDataSource> DataSources { get; } = new List<ReportDataSource>();
@@ -57,5 +57,7 @@ namespace Microsoft.Reporting.WinForms
             pdf.Append("trailer\n<</Size 6/Root 1 0 R>>\nstartxref\n" + iXref + "\n%%EOF\n");
             return Encoding.GetEncoding(1252).GetBytes(pdf.ToString());
         }
+
+        public void Dispose() { }
     }
 }
