@@ -89,8 +89,9 @@ public class AccountFuncTests
         Int32 iBefore = log.Log_SelectBy_TableName("tblLog")?.Rows.Count ?? 0;
         new ShareDAO.UserDAO(true).CheckExists("x", 1);
         new ShareDAO.UserDAO(false).CheckExists("x", 1);
-        DataRow last = log.Log_SelectBy_TableName("tblLog").Rows.Cast<DataRow>().Last();
-        Assert.Equal(iBefore + 1, log.Log_SelectBy_TableName("tblLog").Rows.Count);
+        DataTable dt = log.Log_SelectBy_TableName("tblLog");
+        DataRow last = dt.Rows[dt.Rows.Count - 1];
+        Assert.Equal(iBefore + 1, dt.Rows.Count);
         Assert.Equal(new object[] { "Account_CheckExists", "connMSSql_DF", 1L }, new[] { last["sContent"], last["sDatabase"], last["bStatus"] });
     }
 }

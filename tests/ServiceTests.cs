@@ -51,7 +51,7 @@ public class ServiceTests
         Auto_Export_File service = Call(new Auto_Export_File(), "OnStart");
         for (Int32 i = 0; i < 100 && Sql("SELECT iSync FROM tblBaoCao WHERE PK_iRID = " + iNew) == 0; i++)
             Thread.Sleep(100);
-        Call(service, "OnStop");
+        Call(service, "OnStop"); // a scan still running restarts the timer in its finally block
         Thread.Sleep(1500);
         Call(service, "OnStop");
 
