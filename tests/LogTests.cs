@@ -10,7 +10,7 @@ using ZalveRel.EO;
 public class LogTests
 {
     [Fact]
-    public void Log_job_stores_lists_reads_empties_and_drops_tables()
+    public void The_log_stores_lists_reads_empties_and_drops_tables()
     {
         ShareDAO.LogDAO dao = new ShareDAO.LogDAO();
         dao.Log_DropTable("tblLog");

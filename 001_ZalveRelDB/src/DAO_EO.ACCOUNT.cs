@@ -132,7 +132,6 @@ namespace ZalveRel.DB
 
             public DataSet Login(AccountEO _AccountEO)
             {
-                DataSet dt = new DataSet();
                 string sql = "Account_Login";
                 SqlCommand cmd = new SqlCommand(sql);
                 cmd.CommandType = CommandType.StoredProcedure;
@@ -274,7 +273,7 @@ namespace ZalveRel.DB
                 using (SqlCommand cmd = new SqlCommand(sql))
                 {
                     cmd.CommandType = System.Data.CommandType.Text;
-                    DataTable DT = this.GetDataTable(cmd);
+                    this.GetDataTable(cmd);
                 }
             }
 

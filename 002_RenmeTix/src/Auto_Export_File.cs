@@ -37,11 +37,7 @@ namespace RenmeTix
             }
             catch (Exception ex)
             {
-                ErrorLog.WriteToEventLog(string.Format("Err:{0} - Trace: {1}", new object[]
-                {
-                    ex.ToString(),
-                    ex.StackTrace
-                }), Settings.Default.Service_Name, EventLogEntryType.Error, "Application");
+                ErrorLog.WriteToEventLog(string.Format("Err:{0} - Trace: {1}", ex.ToString(), ex.StackTrace), Settings.Default.Service_Name, EventLogEntryType.Error, "Application");
             }
         }
 
@@ -59,41 +55,31 @@ namespace RenmeTix
                     return;
                 // The copy keeps the schema, so each record can be rendered on its own as a
                 // one-row table.
-                DataTable dataTable2 = dataTable.Copy();
+                DataTable dataTableRecord = dataTable.Copy();
                 string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 foreach (DataRow dataRow in dataTable.Rows)
                 {
                     LocalReport localReport = new LocalReport();
                     // This drops the previous row so the report sees only the current record.
-                    dataTable2.Clear();
-                    dataTable2.Rows.Add(dataRow.ItemArray);
+                    dataTableRecord.Clear();
+                    dataTableRecord.Rows.Add(dataRow.ItemArray);
                     localReport.ReportPath = baseDirectory + "\\rptDoanhSo.rdlc";
                     localReport.DataSources.Clear();
-                    localReport.DataSources.Add(new ReportDataSource("dsDoanhSo", dataTable2));
+                    localReport.DataSources.Add(new ReportDataSource("dsDoanhSo", dataTableRecord));
                     byte[] bytes = localReport.Render("PDF");
                     localReport.Dispose();
                     // The file is named after PK_iRID, so a rerun overwrites that record's PDF.
                     // The PDF folder must already exist.
-                    using (FileStream fileStream = File.Create(string.Concat(new object[]
-                    {
-                        baseDirectory,
-                        "\\PDF\\",
-                        dataTable2.Rows[0]["PK_iRID"],
-                        ".pdf"
-                    })))
+                    using (FileStream fileStream = File.Create(baseDirectory + "\\PDF\\" + dataTableRecord.Rows[0]["PK_iRID"] + ".pdf"))
                         fileStream.Write(bytes, 0, bytes.Length);
                     // The record is marked only after its file is written. Any exception ends the
                     // batch, and the unmarked rows are picked up on a later scan.
-                    new BaoCaoDAO(true, "connMSSql_DF").UpdateSync(Convert.ToInt32(dataTable2.Rows[0]["PK_iRID"]), 1);
+                    new BaoCaoDAO(true, "connMSSql_DF").UpdateSync(Convert.ToInt32(dataTableRecord.Rows[0]["PK_iRID"]), 1);
                 }
             }
             catch (Exception ex)
             {
-                ErrorLog.WriteToEventLog(string.Format("Err:{0} - Trace: {1}", new object[]
-                {
-                    ex.ToString(),
-                    ex.StackTrace
-                }), Settings.Default.Service_Name, EventLogEntryType.Error, "Application");
+                ErrorLog.WriteToEventLog(string.Format("Err:{0} - Trace: {1}", ex.ToString(), ex.StackTrace), Settings.Default.Service_Name, EventLogEntryType.Error, "Application");
             }
             finally
             {
@@ -109,11 +95,7 @@ namespace RenmeTix
             }
             catch (Exception ex)
             {
-                ErrorLog.WriteToEventLog(string.Format("Err:{0} - Trace: {1}", new object[]
-                {
-                    ex.ToString(),
-                    ex.StackTrace
-                }), Settings.Default.Service_Name, EventLogEntryType.Error, "Application");
+                ErrorLog.WriteToEventLog(string.Format("Err:{0} - Trace: {1}", ex.ToString(), ex.StackTrace), Settings.Default.Service_Name, EventLogEntryType.Error, "Application");
             }
         }
 
