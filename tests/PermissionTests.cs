@@ -11,7 +11,7 @@ using ZalveRel.FUNC;
 
 public class PermissionTests
 {
-    private static readonly String sSite = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/../../../../001_ZalveRelDB/example/site/";
+    private static readonly String sSite = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/../../../../ZalveRelDB/example/site/";
 
     private static Int64 LoggedExceptions()
     {
